@@ -1,0 +1,12 @@
+using CommunityToolkit.Mvvm.Messaging.Messages;
+
+namespace Privelor.Messages
+{
+    public class AtualizarCoresMessage
+    {
+        public AtualizarCoresMessage()
+        {
+
+        }
+    }
+}
