@@ -129,12 +129,12 @@ public class CalibrarViewModel : BaseViewModel
 
     private async Task EnviarComandoBleAsync(string cmd)
     {
-        // Guid.Parse throws on a malformed stored id. These exceptions reach CreateCommand without
-        // an onError handler.
+        // Connects with the saved thermostat's Plugin.BLE GUID (BleGuid); DeviceId is its MAC.
+        // These exceptions reach CreateCommand without an onError handler.
         var devId = Preferences.Default.Get("DeviceId", string.Empty);
         if (string.IsNullOrWhiteSpace(devId)) throw new InvalidOperationException("Nenhum termostato salvo.");
 
-        var guid = Guid.Parse(devId);
+        var guid = Guid.Parse(Services.StorageService.GetThermostats().First(t => t.Id == devId).BleGuid);
         var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(guid)
                      ?? throw new InvalidOperationException("Falha ao reconectar ao termostato.");
 

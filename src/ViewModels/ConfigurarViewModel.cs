@@ -211,8 +211,8 @@ namespace Privelor.ViewModels
             if (string.IsNullOrWhiteSpace(deviceIdStr))
                 throw new InvalidOperationException("Nenhum termostato salvo.");
 
-            // Guid.Parse throws FormatException if the stored id is not a valid GUID.
-            var deviceId = Guid.Parse(deviceIdStr);
+            // DeviceId is the MAC; the connection uses the saved thermostat's Plugin.BLE GUID.
+            var deviceId = Guid.Parse(StorageService.GetThermostats().First(t => t.Id == deviceIdStr).BleGuid);
 
             var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(deviceId);
 

@@ -111,8 +111,8 @@ namespace Privelor.ViewModels
                 return;
             }
 
-            // DeviceId must hold a GUID string, since Guid.Parse throws on any other text.
-            var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(Guid.Parse(deviceId));
+            // DeviceId is the MAC; the connection uses the saved thermostat's Plugin.BLE GUID.
+            var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(Guid.Parse(StorageService.GetThermostats().First(t => t.Id == deviceId).BleGuid));
             if (device == null)
             {
                 await Application.Current.MainPage.DisplayAlert("Erro", "Falha ao reconectar ao dispositivo.", "OK");
@@ -191,7 +191,7 @@ namespace Privelor.ViewModels
                 return;
             }
 
-            var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(Guid.Parse(deviceId));
+            var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(Guid.Parse(StorageService.GetThermostats().First(t => t.Id == deviceId).BleGuid));
             if (device == null)
             {
                 await Application.Current.MainPage.DisplayAlert("Erro", "Falha ao reconectar ao dispositivo.", "OK");

@@ -88,7 +88,7 @@ namespace Privelor.ViewModels
         }
 
         /// <summary>
-        /// Reconnects to the id stored under the "DeviceId" preference, sends one command,
+        /// Reconnects to the thermostat saved under the "DeviceId" preference, sends one command,
         /// disconnects and returns to the start page. Failures surface as exceptions, not alerts.
         /// </summary>
         private async Task EnviarComandoBleAsync(string cmd)
@@ -97,8 +97,8 @@ namespace Privelor.ViewModels
             if (string.IsNullOrWhiteSpace(deviceIdStr))
                 throw new InvalidOperationException("Nenhum termostato salvo.");
 
-            // Guid.Parse throws FormatException if the stored text is not a valid Guid.
-            var deviceId = Guid.Parse(deviceIdStr);
+            // DeviceId is the MAC; the connection uses the saved thermostat's Plugin.BLE GUID.
+            var deviceId = Guid.Parse(StorageService.GetThermostats().First(t => t.Id == deviceIdStr).BleGuid);
             var dispositivo = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(deviceId)
                                ?? throw new InvalidOperationException("Falha ao reconectar ao termostato.");
 
