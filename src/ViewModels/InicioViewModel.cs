@@ -94,6 +94,13 @@ namespace Privelor.ViewModels
                 OnPropertyChanged(nameof(TermostatoCompleto));
             });
 
+            // Gerenciar, Excluir e a troca de tipo pedem para recarregar o termostato salvo.
+            WeakReferenceMessenger.Default.Register<CommunityToolkit.Mvvm.Messaging.Messages.ValueChangedMessage<bool>>(this, (_, __) =>
+            {
+                OnPropertyChanged(nameof(TermostatoCompleto));
+                MonitorarBlueWifiAsync();
+            });
+
             _bluetoothService.DadosRecebidosDoScan += OnDeviceFound;
             _bluetoothService.DadosRecebidos += ProcessarDadosRecebidos;
 
@@ -149,6 +156,7 @@ namespace Privelor.ViewModels
             _timerPontinhos = null;
 
             WeakReferenceMessenger.Default.Unregister<ApelidoAlteradoMessage>(this);
+            WeakReferenceMessenger.Default.Unregister<CommunityToolkit.Mvvm.Messaging.Messages.ValueChangedMessage<bool>>(this);
             _bluetoothService.DadosRecebidosDoScan -= OnDeviceFound;
             _bluetoothService.DadosRecebidos -= ProcessarDadosRecebidos;
         }
