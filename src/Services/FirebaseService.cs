@@ -16,7 +16,8 @@ namespace Privelor.Services
     {
 
         private const string FirebaseApiKey = "YOUR_FIREBASE_API_KEY";
-        private const string FirebaseBaseUrl = "https://thermostat-rtdb.example/";
+        private static readonly string FirebaseBaseUrl = Environment.GetEnvironmentVariable("FIREBASE_BASE_URL") ?? "https://thermostat-rtdb.example/";
+        private static readonly string FirebaseAuthUrl = Environment.GetEnvironmentVariable("FIREBASE_AUTH_URL") ?? "https://identitytoolkit.googleapis.com/";
         private const string Email = "app-account@mail.example";
         private const string Senha = "YOUR_FIREBASE_PASSWORD";
         private readonly HttpClient _httpClient = new HttpClient();
@@ -256,7 +257,7 @@ namespace Privelor.Services
         {
             if (!string.IsNullOrEmpty(_idToken)) return;
 
-            var authUrl = $"https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key={FirebaseApiKey}";
+            var authUrl = $"{FirebaseAuthUrl}v1/accounts:signInWithPassword?key={FirebaseApiKey}";
             var authBody = new StringContent(JsonSerializer.Serialize(new
             {
                 email = Email,
