@@ -22,11 +22,22 @@ namespace Microsoft.Maui
 
         public override void OnCreate()
         {
+            DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontNamedSizes());
             Context = this;
             IPlatformApplication.Current = this;
             Services = CreateMauiApp().Services;
             Application = Services.GetRequiredService<IApplication>();
         }
+    }
+
+    /// <summary>Android's named font sizes (XAML FontSize="Large" and the like).</summary>
+    sealed class FontNamedSizes : IFontNamedSizeService
+    {
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            NamedSize.Micro => 10, NamedSize.Small or NamedSize.Caption => 12, NamedSize.Large => 18,
+            NamedSize.Body or NamedSize.Subtitle => 16, NamedSize.Title => 24, _ => 14,
+        };
     }
 
     public class MauiAppCompatActivity : AndroidX.AppCompat.App.AppCompatActivity
@@ -40,11 +51,11 @@ namespace Microsoft.Maui
             _context = new MauiContext(new PhoneServices(IPlatformApplication.Current.Services));
             var window = _window = (Window)IPlatformApplication.Current.Application.CreateWindow(new ActivationState(_context));
             Attach(window);
+            Attach(window.Page);
             // Pages that come later (Shell content, pushed routes) get their handler as they arrive.
             window.DescendantAdded += (_, e) => Attach(e.Element);
             if (window.Page is Shell shell)
             {
-                Attach(shell);
                 shell.PropertyChanged += (_, e) =>
                 {
                     if (e.PropertyName == nameof(Shell.CurrentState))
@@ -52,8 +63,6 @@ namespace Microsoft.Maui
                 };
                 Realize(shell);
             }
-            else
-                Attach(window.Page);
             ((IWindow)window).Created();
             ((IWindow)window).Activated();
         }
@@ -71,8 +80,16 @@ namespace Microsoft.Maui
         /// <summary>Shell does not create the page of its current ShellContent by itself; a platform does.</summary>
         void Realize(Shell shell)
         {
-            if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
-                Attach(content.GetOrCreateContent());
+            try
+            {
+                if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
+                    Attach(content.GetOrCreateContent());
+            }
+            catch (Exception e)
+            {
+                // On a phone this would crash the app; MAUI's navigation would swallow it here.
+                PhoneLog.Write("[erro no app] " + e);
+            }
         }
 
         void Attach(Element element)

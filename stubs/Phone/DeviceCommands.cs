@@ -1,0 +1,7 @@
+// The phone's commands for the Bluetooth LE devices around it (stubs/Plugin.BLE).
+static class DeviceCommands
+{
+    public static void Register()
+    {
+    }
+}
