@@ -61,10 +61,17 @@ namespace Microsoft.Maui
                     if (e.PropertyName == nameof(Shell.CurrentState))
                         Realize(shell);
                 };
-                Realize(shell);
             }
             ((IWindow)window).Created();
-            ((IWindow)window).Activated();
+        }
+
+        /// <summary>As on Android, the first page appears once the activity has been created and resumed.</summary>
+        protected override void OnResume()
+        {
+            base.OnResume();
+            ((IWindow)_window).Activated();
+            if (_window.Page is Shell shell && shell.CurrentPage is null)
+                Realize(shell);
         }
 
         /// <summary>The activity closes: its window goes (and with it the page on display).</summary>
