@@ -57,6 +57,9 @@ public sealed class PhoneSession : IDisposable
             lock (_output) _output.Append(line).Append('\n');
     }
 
+    /// <summary>All the phone has printed so far.</summary>
+    public string Output { get { lock (_output) return _output.ToString(); } }
+
     /// <summary>Types a command; returns what it printed (or all that is left once the phone has exited).</summary>
     public string Send(string command)
     {
@@ -116,8 +119,8 @@ public sealed class PhoneSession : IDisposable
     static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Termostato.sln")))
-            dir = dir.Parent ?? throw new DirectoryNotFoundException("Termostato.sln not found above " + AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "Termostato.slnx")))
+            dir = dir.Parent ?? throw new DirectoryNotFoundException("Termostato.slnx not found above " + AppContext.BaseDirectory);
         return dir.FullName;
     }
 }
