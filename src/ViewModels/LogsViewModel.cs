@@ -446,24 +446,25 @@ public class LogsViewModel : BaseViewModel
 
         foreach (var log in logs)
         {
-            var t = log.Temperature;
-            var sp = log.TemperatureSetPoint;
+            // Em decimal: as leituras são décimos e, em float, 37.6f + 0.8f fica abaixo de 38.4f.
+            var t = (decimal)log.Temperature;
+            var sp = (decimal)log.TemperatureSetPoint;
 
             // Lower bounds use < and upper bounds use <=, so a reading exactly on a boundary lands
             // in the band nearer the setpoint. With a 24.0 setpoint: below 22.9 Muito Baixa, below
             // 23.2 Baixa, below 23.5 Abaixo, 23.5 to 24.5 Normal, up to 24.8 Acima, up to 25.1
             // Alta, otherwise Muito Alta.
-            if (t < (sp - 1.1f))
+            if (t < (sp - 1.1m))
                 resultado["Muito Baixa"]++;
-            else if (t < (sp - 0.8f))
+            else if (t < (sp - 0.8m))
                 resultado["Baixa"]++;
-            else if (t < (sp - 0.5f))
+            else if (t < (sp - 0.5m))
                 resultado["Abaixo do Normal"]++;
-            else if (t <= (sp + 0.5f))
+            else if (t <= (sp + 0.5m))
                 resultado["Normal"]++;
-            else if (t <= (sp + 0.8f))
+            else if (t <= (sp + 0.8m))
                 resultado["Acima do Normal"]++;
-            else if (t <= (sp + 1.1f))
+            else if (t <= (sp + 1.1m))
                 resultado["Alta"]++;
             else
                 resultado["Muito Alta"]++;
@@ -483,12 +484,12 @@ public class LogsViewModel : BaseViewModel
 
         foreach (var log in logs)
         {
-            var u = log.Humidity;
-            var sp = log.HumiditySetPoint;
+            var u = (decimal)log.Humidity;
+            var sp = (decimal)log.HumiditySetPoint;
 
-            if (u < (sp - 5.1f))
+            if (u < (sp - 5.1m))
                 resultado["Baixa"]++;
-            else if (u <= (sp + 5.1f))
+            else if (u <= (sp + 5.1m))
                 resultado["Normal"]++;
             else
                 resultado["Alta"]++;
