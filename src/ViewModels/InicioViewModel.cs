@@ -159,6 +159,11 @@ namespace Privelor.ViewModels
             WeakReferenceMessenger.Default.Unregister<CommunityToolkit.Mvvm.Messaging.Messages.ValueChangedMessage<bool>>(this);
             _bluetoothService.DadosRecebidosDoScan -= OnDeviceFound;
             _bluetoothService.DadosRecebidos -= ProcessarDadosRecebidos;
+
+            // Solta o termostato: conectado, ele seguiria notificando este VM fora da tela, que
+            // gravaria no AppState os quadros de um termostato que talvez já não seja o padrão.
+            if (_dispositivoConectado != null)
+                _ = _bluetoothService.Adapter.DisconnectDeviceAsync(_dispositivoConectado);
         }
 
         private async Task MonitorarBlueWifiAsync()
