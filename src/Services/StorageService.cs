@@ -59,6 +59,13 @@ namespace Privelor.Services
             return existing;
         }
 
+        /// <summary>
+        /// O Guid do Plugin.BLE (BleGuid) do termostato salvo com esse MAC, com o qual os comandos
+        /// se conectam; lança se não houver termostato salvo com ele.
+        /// </summary>
+        public static Guid GetBleGuid(string mac)
+            => Guid.Parse(GetThermostats().First(t => t.Id == mac).BleGuid);
+
 
     }
 }

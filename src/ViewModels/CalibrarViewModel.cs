@@ -134,7 +134,7 @@ public class CalibrarViewModel : BaseViewModel
         var devId = Preferences.Default.Get("DeviceId", string.Empty);
         if (string.IsNullOrWhiteSpace(devId)) throw new InvalidOperationException("Nenhum termostato salvo.");
 
-        var guid = Guid.Parse(Services.StorageService.GetThermostats().First(t => t.Id == devId).BleGuid);
+        var guid = Services.StorageService.GetBleGuid(devId);
         var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(guid)
                      ?? throw new InvalidOperationException("Falha ao reconectar ao termostato.");
 

@@ -212,7 +212,7 @@ namespace Privelor.ViewModels
                 throw new InvalidOperationException("Nenhum termostato salvo.");
 
             // DeviceId is the MAC; the connection uses the saved thermostat's Plugin.BLE GUID.
-            var deviceId = Guid.Parse(StorageService.GetThermostats().First(t => t.Id == deviceIdStr).BleGuid);
+            var deviceId = StorageService.GetBleGuid(deviceIdStr);
 
             var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(deviceId);
 

@@ -112,7 +112,7 @@ namespace Privelor.ViewModels
             }
 
             // DeviceId is the MAC; the connection uses the saved thermostat's Plugin.BLE GUID.
-            var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(Guid.Parse(StorageService.GetThermostats().First(t => t.Id == deviceId).BleGuid));
+            var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(StorageService.GetBleGuid(deviceId));
             if (device == null)
             {
                 await Application.Current.MainPage.DisplayAlert("Erro", "Falha ao reconectar ao dispositivo.", "OK");
@@ -191,7 +191,7 @@ namespace Privelor.ViewModels
                 return;
             }
 
-            var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(Guid.Parse(StorageService.GetThermostats().First(t => t.Id == deviceId).BleGuid));
+            var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(StorageService.GetBleGuid(deviceId));
             if (device == null)
             {
                 await Application.Current.MainPage.DisplayAlert("Erro", "Falha ao reconectar ao dispositivo.", "OK");

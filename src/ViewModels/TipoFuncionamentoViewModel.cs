@@ -84,7 +84,7 @@ namespace Privelor.ViewModels
             if (string.IsNullOrWhiteSpace(deviceIdStr))
                 throw new InvalidOperationException("Nenhum termostato salvo.");
 
-            var deviceId = Guid.Parse(StorageService.GetThermostats().First(t => t.Id == deviceIdStr).BleGuid);
+            var deviceId = StorageService.GetBleGuid(deviceIdStr);
             var dispositivo = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(deviceId)
                                ?? throw new InvalidOperationException("Falha ao reconectar ao termostato.");
 
