@@ -215,7 +215,7 @@ namespace Android.App
         public NotificationImportance Importance { get; }
         public string Description { get; set; }
         public Android.Net.Uri Sound { get; private set; }
-        public AudioAttributesHolder SoundAttributes { get; private set; }
+        public Android.Media.AudioAttributes SoundAttributes { get; private set; }
         public Android.Graphics.Color LightColor { get; set; }
         public bool LightsEnabled { get; private set; }
         public bool VibrationEnabled { get; private set; }
@@ -223,13 +223,11 @@ namespace Android.App
         public void SetSound(Android.Net.Uri sound, Android.Media.AudioAttributes attributes)
         {
             Sound = sound;
-            SoundAttributes = new AudioAttributesHolder(attributes);
+            SoundAttributes = attributes;
         }
 
         public void EnableLights(bool lights) => LightsEnabled = lights;
         public void EnableVibration(bool vibration) => VibrationEnabled = vibration;
-
-        public record AudioAttributesHolder(Android.Media.AudioAttributes Attributes);
     }
 
     public class NotificationManager

@@ -46,7 +46,7 @@ static class DeviceCommands
         var termostato = Device(name).TermostatoPrivelor ?? throw new ArgumentException($"{name} não é um termostato");
         double Number(string text) => double.Parse(text.Replace(',', '.'), CultureInfo.InvariantCulture);
         termostato.NovaLeitura(Number(parts[^2]), Number(parts[^1]));
-        PhoneLog.Write($"[{name}] leu {termostato.TemperaturaMedida} °C e {termostato.Umidade} %");
+        PhoneLog.Write($"[{name}] leu {termostato.Estado.Temperatura} °C e {termostato.Estado.Umidade} %");
     }
 
     static Dispositivo Device(string name)

@@ -30,7 +30,7 @@ namespace Plugin.BLE
         }
     }
 
-    /// <summary>One device's entry in the devices file.</summary>
+    /// <summary>One device's entry in the devices file; a thermostat keeps its state in it.</summary>
     public class DadosDispositivo
     {
         public string Name { get; set; }
@@ -43,7 +43,10 @@ namespace Plugin.BLE
         public int MotorParado { get; set; }
         public int MotorLigado { get; set; }
         public double Diferenca { get; set; }
+        /// <summary>1 PID, 2 on/off.</summary>
         public int TipoControle { get; set; } = 1;
+        public string NomeRede { get; set; } = "";
+        public string SenhaRede { get; set; } = "";
     }
 
     public class Dispositivo : IDevice

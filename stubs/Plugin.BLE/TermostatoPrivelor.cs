@@ -15,15 +15,8 @@ namespace Plugin.BLE
 
         internal TermostatoPrivelor(DadosDispositivo dados, Dispositivo dispositivo)
         {
+            Estado = dados;
             Dispositivo = dispositivo;
-            TemperaturaMedida = dados.Temperatura ?? 0;
-            Umidade = dados.Umidade;
-            SetpointTemperatura = dados.SetpointTemperatura;
-            SetpointUmidade = dados.SetpointUmidade;
-            MotorParado = dados.MotorParado;
-            MotorLigado = dados.MotorLigado;
-            Diferenca = dados.Diferenca;
-            TipoControle = dados.TipoControle;
             Escrita = new Caracteristica(EscritaId, this, escrita: true);
             Notificacao = new Caracteristica(NotificacaoId, this, escrita: false);
         }
@@ -32,20 +25,11 @@ namespace Plugin.BLE
         internal Caracteristica Escrita { get; }
         internal Caracteristica Notificacao { get; }
 
-        /// <summary>What the sensor reads; the shown temperature adds the calibration difference.</summary>
-        public double TemperaturaMedida { get; set; }
-        public double Umidade { get; set; }
-        public double SetpointTemperatura { get; set; }
-        public double SetpointUmidade { get; set; }
-        public int MotorParado { get; set; }
-        public int MotorLigado { get; set; }
-        public double Diferenca { get; set; }
-        /// <summary>1 PID, 2 on/off.</summary>
-        public int TipoControle { get; set; }
-        public string NomeRede { get; set; } = "";
-        public string SenhaRede { get; set; } = "";
-
-        public List<string> ComandosRecebidos { get; } = new();
+        /// <summary>
+        /// What the devices file gave, then what the commands changed. Temperatura is what the
+        /// sensor reads; the shown temperature adds the calibration difference.
+        /// </summary>
+        public DadosDispositivo Estado { get; }
 
         /// <summary>
         /// [0,3) temperature x10, [3,6) humidity x10, [6,9) and [9,12) their setpoints x10,
@@ -56,16 +40,17 @@ namespace Plugin.BLE
         {
             static string Dec(double valor, int largura) =>
                 ((int)Math.Round(valor * 10)).ToString(new string('0', largura), CultureInfo.InvariantCulture);
-            return Dec(TemperaturaMedida + Diferenca, 3) + Dec(Umidade, 3) + Dec(SetpointTemperatura, 3)
-                + Dec(SetpointUmidade, 3) + MotorParado.ToString("00") + MotorLigado.ToString("00")
-                + (Diferenca < 0 ? "1" : "0") + Dec(Math.Abs(Diferenca), 2) + TipoControle;
+            var e = Estado;
+            return Dec(e.Temperatura.Value + e.Diferenca, 3) + Dec(e.Umidade, 3) + Dec(e.SetpointTemperatura, 3)
+                + Dec(e.SetpointUmidade, 3) + e.MotorParado.ToString("00") + e.MotorLigado.ToString("00")
+                + (e.Diferenca < 0 ? "1" : "0") + Dec(Math.Abs(e.Diferenca), 2) + e.TipoControle;
         }
 
         /// <summary>New readings, as the sensors would give them; a fresh frame follows.</summary>
         public void NovaLeitura(double temperatura, double umidade)
         {
-            TemperaturaMedida = temperatura;
-            Umidade = umidade;
+            Estado.Temperatura = temperatura;
+            Estado.Umidade = umidade;
             NotificarSeInscrito();
         }
 
@@ -82,7 +67,6 @@ namespace Plugin.BLE
                 _recebido.Clear();
                 comando = texto;
             }
-            ComandosRecebidos.Add(comando);
             Dispositivos.Saida($"[{Dispositivo.Name}] recebeu {comando}");
             Aplicar(comando);
             NotificarSeInscrito();
@@ -94,30 +78,31 @@ namespace Plugin.BLE
             if (campos.Length < 3 || campos[0] != "*") return;
             var valores = campos[2].Split('!');
             double Num(string s) => double.Parse(s, CultureInfo.InvariantCulture);
+            var e = Estado;
             switch (campos[1])
             {
                 case "p":
-                    SetpointTemperatura = Num(valores[0]);
-                    SetpointUmidade = Num(valores[1]);
-                    MotorParado = int.Parse(valores[2]);
-                    MotorLigado = int.Parse(valores[3]);
+                    e.SetpointTemperatura = Num(valores[0]);
+                    e.SetpointUmidade = Num(valores[1]);
+                    e.MotorParado = int.Parse(valores[2]);
+                    e.MotorLigado = int.Parse(valores[3]);
                     break;
                 case "c":
                     // The value is what the user's thermometer shows; the difference is kept within ±5 °C.
-                    Diferenca = Math.Round(Math.Clamp(Num(valores[0]) - TemperaturaMedida, -5, 5), 1);
+                    e.Diferenca = Math.Round(Math.Clamp(Num(valores[0]) - e.Temperatura.Value, -5, 5), 1);
                     break;
                 case "r":
-                    Diferenca = 0;
+                    e.Diferenca = 0;
                     break;
                 case "t":
-                    TipoControle = int.Parse(valores[0]);
+                    e.TipoControle = int.Parse(valores[0]);
                     break;
                 case "w":
-                    NomeRede = valores[0];
-                    SenhaRede = valores.Length > 1 ? valores[1] : "";
+                    e.NomeRede = valores[0];
+                    e.SenhaRede = valores.Length > 1 ? valores[1] : "";
                     break;
                 case "d":
-                    NomeRede = SenhaRede = "";
+                    e.NomeRede = e.SenhaRede = "";
                     break;
                 case "a":
                 case "u":
