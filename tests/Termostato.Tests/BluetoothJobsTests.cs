@@ -1,10 +1,10 @@
 using System.Text;
-using System.Text.Json;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
 using Privelor.Services;
 using Privelor.ViewModels;
 using Salvo = Privelor.Models.Termostato;
+using static Termostato.Tests.PhoneSession;
 
 namespace Termostato.Tests;
 
@@ -296,25 +296,8 @@ public class BluetoothJobsTests
         {
             File.WriteAllText(Path.Combine(pasta, "dispositivos.json"), dispositivos);
             if (salvos != null)
-                File.WriteAllText(Path.Combine(pasta, "preferences.json"), JsonSerializer.Serialize(new Dictionary<string, string>
-                {
-                    ["DeviceId"] = salvos[0].Id, ["DeviceName"] = salvos[0].Name, ["SavedThermostats"] = JsonSerializer.Serialize(salvos),
-                }));
+                Salvos(pasta, salvos);
         });
-
-    /// <summary>A thermostat as the app saves it when picked: MAC from its name, BleGuid its Plugin.BLE Id.</summary>
-    static Salvo Salvar(string nome)
-    {
-        var mac = string.Join(":", nome[^12..].Chunk(2).Select(par => new string(par)));
-        return new Salvo { Id = mac, DeviceAddress = mac, Name = nome, Apelido = nome, BleGuid = "00000000-0000-0000-0000-" + nome[^12..].ToLowerInvariant() };
-    }
-
-    /// <summary>The number of the screen line holding the text (the first, or the last).</summary>
-    static string Numero(string tela, string texto, bool ultimo = false)
-    {
-        var linhas = tela.Split('\n').Where(l => l.Contains(texto) && char.IsDigit(l[0]));
-        return (ultimo ? linhas.Last() : linhas.First()).Split('.')[0];
-    }
 
     /// <summary>Sends the command, then lets the app run until the phone has printed the text.</summary>
     static void Ate(PhoneSession phone, string comando, string texto)

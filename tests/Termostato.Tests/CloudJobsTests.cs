@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using static Termostato.Tests.PhoneSession;
 
 namespace Termostato.Tests;
 
@@ -9,9 +10,6 @@ public class CloudJobsTests
     const string Mac = FirebaseLocal.Mac;
 
     /// <summary>The number of the first screen element whose line holds the text, plus depois.</summary>
-    public static string Num(string screen, string text, int depois = 0)
-        => (int.Parse(screen.Split('\n').First(l => l.Contains(text) && char.IsDigit(l[0])).Split('.')[0]) + depois).ToString();
-
     [Fact]
     public void WifiMostraALeituraDaNuvemESoOsMenusDaNuvem()
     {
@@ -44,13 +42,13 @@ public class CloudJobsTests
         using var phone = new PhoneSession(firebase.Ambiente, FirebaseLocal.TermostatoSalvo);
 
         phone.Send("menu Logs");
-        phone.Send("tap " + Num(phone.WaitFor("Últimos 3 registros"), "\"Logs\""));
+        phone.Send("tap " + Numero(phone.WaitFor("Últimos 3 registros"), "\"Logs\""));
         var screen = phone.WaitFor("Intervalo sem log: 3h 2m");
         var ordem = new[] { "Temperatura: 37,5", "Temperatura: 37,2", "Intervalo sem log", "Temperatura: 36,9" }.Select(t => screen.IndexOf(t)).ToList();
         Assert.True(ordem[0] >= 0 && ordem.SequenceEqual(ordem.Order()), screen);
         Assert.Single(Regex.Matches(screen, "Intervalo"));
 
-        phone.Send("tap " + Num(screen, "[botão Excluir todos]"));
+        phone.Send("tap " + Numero(screen, "[botão Excluir todos]"));
         phone.WaitFor("Deseja realmente excluir TODOS os logs");
         phone.Send("answer Sim");
         phone.WaitFor("== Início ==");
@@ -65,26 +63,26 @@ public class CloudJobsTests
         var chocas = $"termostatos/{Mac}/Chocas";
 
         phone.Send("menu Minhas Chocas");
-        phone.Send("tap " + Num(phone.WaitFor("[botão add.png]"), "[botão add.png]"));
+        phone.Send("tap " + Numero(phone.WaitFor("[botão add.png]"), "[botão add.png]"));
         var screen = phone.WaitFor("[botão Salvar]");
-        phone.Send($"type {Num(screen, "\"Espécie\"", 1)} Galinha");
-        phone.Send($"date {Num(screen, "\"Data Inicial\"", 1)} 01/03/2026");
-        phone.Send($"type {Num(screen, "\"Dias de Incubação\"", 1)} 21");
-        phone.Send($"type {Num(screen, "\"Total de Ovos\"", 1)} 12");
-        phone.Send("tap " + Num(screen, "[botão Salvar]"));
+        phone.Send($"type {Numero(screen, "\"Espécie\"", 1)} Galinha");
+        phone.Send($"date {Numero(screen, "\"Data Inicial\"", 1)} 01/03/2026");
+        phone.Send($"type {Numero(screen, "\"Dias de Incubação\"", 1)} 21");
+        phone.Send($"type {Numero(screen, "\"Total de Ovos\"", 1)} 12");
+        phone.Send("tap " + Numero(screen, "[botão Salvar]"));
         var salva = firebase.Aguardar(chocas, v => v.Contains("Galinha"));
         Assert.Contains("\"nascimento\":\"22/03/2026\"", salva);
         var id = JsonDocument.Parse(salva).RootElement.EnumerateObject().Single().Name;
 
         phone.Send("back");
-        phone.Send("tap " + Num(phone.WaitFor("\"Galinha\""), "\"Galinha\""));
+        phone.Send("tap " + Numero(phone.WaitFor("\"Galinha\""), "\"Galinha\""));
         screen = phone.WaitFor("] Galinha");
-        phone.Send($"type {Num(screen, "\"Total de Ovos\"", 1)} 15");
-        phone.Send("tap " + Num(screen, "[botão Salvar]"));
+        phone.Send($"type {Numero(screen, "\"Total de Ovos\"", 1)} 15");
+        phone.Send("tap " + Numero(screen, "[botão Salvar]"));
         var editada = firebase.Aguardar(chocas, v => v.Contains("\"totalOvos\":\"15\""));
         Assert.Equal(id, JsonDocument.Parse(editada).RootElement.EnumerateObject().Single().Name);
 
-        phone.Send("tap " + Num(screen, "[botão Excluir]"));
+        phone.Send("tap " + Numero(screen, "[botão Excluir]"));
         phone.WaitFor("Deseja realmente excluir esta choca?");
         phone.Send("answer Sim");
         firebase.Aguardar(chocas, v => v == "null");
@@ -100,16 +98,16 @@ public class CloudJobsTests
         using var phone = new PhoneSession(firebase.Ambiente);
 
         phone.Send("menu Modo demonstração");
-        phone.Send("tap " + Num(phone.WaitFor("[botão Entrar"), "[botão Entrar"));
+        phone.Send("tap " + Numero(phone.WaitFor("[botão Entrar"), "[botão Entrar"));
         var screen = phone.WaitFor("\"37,2 °C\"");
         Assert.Contains("\"Modo Demonstração\"", screen);
         Assert.Contains("\"Desejada: 60,0 %\"", screen);
         Assert.DoesNotContain("(desabilitado)", phone.Send("menu"));
 
         phone.Send("menu Minhas Chocas");
-        phone.Send("tap " + Num(phone.WaitFor("\"Codorna\""), "\"Codorna\""));
+        phone.Send("tap " + Numero(phone.WaitFor("\"Codorna\""), "\"Codorna\""));
         screen = phone.WaitFor("] Codorna");
-        phone.Send("tap " + Num(screen, "[botão Salvar]"));
+        phone.Send("tap " + Numero(screen, "[botão Salvar]"));
         phone.WaitFor("[alerta] Modo Demonstração: No modo demonstração não é possível salvar");
         Assert.Equal(antes, firebase.Get(""));
     }

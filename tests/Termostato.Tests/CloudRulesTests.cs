@@ -1,5 +1,5 @@
 using Privelor.Helpers;
-using static Termostato.Tests.CloudJobsTests;
+using static Termostato.Tests.PhoneSession;
 
 namespace Termostato.Tests;
 
@@ -76,7 +76,7 @@ public class CloudRulesTests
         using var phone = new PhoneSession(firebase.Ambiente, FirebaseLocal.TermostatoSalvo);
 
         phone.Send("menu Logs");
-        phone.Send("tap " + Num(phone.WaitFor("Últimos 8 registros"), "\"Sintético\""));
+        phone.Send("tap " + Numero(phone.WaitFor("Últimos 8 registros"), "\"Sintético\""));
         var screen = phone.WaitFor("[gráfico Muito Baixa");
         Assert.Contains("[gráfico Muito Baixa=12,5%, Baixa=12,5%, Abaixo do Normal=12,5%, Normal=25,0%, Acima do Normal=12,5%, Alta=12,5%, Muito Alta=12,5%]", screen);
         Assert.Contains("[gráfico Baixa=12,5%, Normal=75,0%, Alta=12,5%]", screen);
@@ -91,8 +91,8 @@ public class CloudRulesTests
 
         phone.WaitFor("\"Não foi possível recuperar dados.\"");
         phone.Send("menu Minhas Chocas");
-        phone.Send("tap " + Num(phone.WaitFor("[botão add.png]"), "[botão add.png]"));
-        phone.Send("tap " + Num(phone.WaitFor("[botão Salvar]"), "[botão Salvar]"));
+        phone.Send("tap " + Numero(phone.WaitFor("[botão add.png]"), "[botão add.png]"));
+        phone.Send("tap " + Numero(phone.WaitFor("[botão Salvar]"), "[botão Salvar]"));
         phone.WaitFor("[alerta] Erro ao salvar: Falha ao autenticar no Firebase");
     }
 }

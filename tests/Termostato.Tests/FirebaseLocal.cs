@@ -61,17 +61,7 @@ public sealed class FirebaseLocal : IDisposable
 
     /// <summary>A phone data folder whose app has already saved the thermostat as its default.</summary>
     public static void TermostatoSalvo(string dataDir)
-    {
-        var termostatos = JsonSerializer.Serialize(new[] { new
-        {
-            Id = Mac, BleGuid = "00000000-0000-0000-0000-a1b2c3d4e5f6", DeviceAddress = Mac,
-            Name = "Privelor_A1B2C3D4E5F6", Apelido = "Chocadeira", NomeRede = (string)null, Senha = (string)null,
-        } });
-        File.WriteAllText(Path.Combine(dataDir, "preferences.json"), JsonSerializer.Serialize(new Dictionary<string, string>
-        {
-            ["DeviceId"] = Mac, ["DeviceName"] = "Privelor_A1B2C3D4E5F6", ["SavedThermostats"] = termostatos,
-        }));
-    }
+        => PhoneSession.Salvos(dataDir, PhoneSession.Salvar("Privelor_A1B2C3D4E5F6"));
 
     /// <summary>Polls the server until the value at path satisfies the condition; returns it.</summary>
     public string Aguardar(string path, Func<string, bool> condicao)

@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Text;
+using System.Text.Json;
+using Salvo = Privelor.Models.Termostato;
 
 namespace Termostato.Tests;
 
@@ -107,6 +109,27 @@ public sealed class PhoneSession : IDisposable
     }
 
     public bool WaitForExit() => _process.WaitForExit(10000);
+
+    /// <summary>The number of the screen line holding the text (the first, or the last), plus depois.</summary>
+    public static string Numero(string tela, string texto, int depois = 0, bool ultimo = false)
+    {
+        var linhas = tela.Split('\n').Where(l => l.Contains(texto) && char.IsDigit(l[0]));
+        return (int.Parse((ultimo ? linhas.Last() : linhas.First()).Split('.')[0]) + depois).ToString();
+    }
+
+    /// <summary>A thermostat as the app saves it when picked: MAC from its name, BleGuid its Plugin.BLE Id.</summary>
+    public static Salvo Salvar(string nome)
+    {
+        var mac = string.Join(":", nome[^12..].Chunk(2).Select(par => new string(par)));
+        return new Salvo { Id = mac, DeviceAddress = mac, Name = nome, Apelido = nome, BleGuid = "00000000-0000-0000-0000-" + nome[^12..].ToLowerInvariant() };
+    }
+
+    /// <summary>A data folder whose app has already saved these thermostats, the first as its default.</summary>
+    public static void Salvos(string pasta, params Salvo[] salvos)
+        => File.WriteAllText(Path.Combine(pasta, "preferences.json"), JsonSerializer.Serialize(new Dictionary<string, string>
+        {
+            ["DeviceId"] = salvos[0].Id, ["DeviceName"] = salvos[0].Name, ["SavedThermostats"] = JsonSerializer.Serialize(salvos),
+        }));
 
     public void Dispose()
     {
