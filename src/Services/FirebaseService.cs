@@ -22,7 +22,8 @@ namespace Privelor.Services
         private const string Senha = "YOUR_FIREBASE_PASSWORD";
         private readonly HttpClient _httpClient = new HttpClient();
 
-        private string? _idToken;                      // id_token válido enquanto app aberto
+        private string? _idToken;                      // id_token, renovado quando expira
+        private DateTime _idTokenExpira;               // fim da validade (UTC) dada pelo expiresIn
         private readonly TimeSpan _pollInterval = TimeSpan.FromSeconds(10);
         private readonly AppState _state;
         private CancellationTokenSource? _pollingCts;
@@ -252,10 +253,10 @@ namespace Privelor.Services
         }
 
 
-        /// Autentica e obtém id_token se ainda não estiver em memória.
+        /// Autentica e obtém id_token se ainda não estiver em memória ou se já expirou.
         private async Task AutenticarAsync()
         {
-            if (!string.IsNullOrEmpty(_idToken)) return;
+            if (!string.IsNullOrEmpty(_idToken) && DateTime.UtcNow < _idTokenExpira) return;
 
             var authUrl = $"{FirebaseAuthUrl}v1/accounts:signInWithPassword?key={FirebaseApiKey}";
             var authBody = new StringContent(JsonSerializer.Serialize(new
@@ -271,6 +272,8 @@ namespace Privelor.Services
                 var json = await authResp.Content.ReadAsStringAsync().ConfigureAwait(false);
                 var data = JsonSerializer.Deserialize<FirebaseAuthResponse>(json);
                 _idToken = data?.idToken ?? string.Empty;
+                // expiresIn vem em segundos, como texto ("3600").
+                _idTokenExpira = DateTime.UtcNow.AddSeconds(double.TryParse(data?.expiresIn, out var segundos) ? segundos : 3600);
             }
             else
             {
@@ -278,7 +281,7 @@ namespace Privelor.Services
             }
         }
 
-        private class FirebaseAuthResponse { public string? idToken { get; set; } }
+        private class FirebaseAuthResponse { public string? idToken { get; set; } public string? expiresIn { get; set; } }
 
         /// <summary>
         /// Recupera todos os logs do nó /Logs no Firebase, como dicionário: chaveLog -> campo "dados".

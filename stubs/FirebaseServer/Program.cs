@@ -3,9 +3,10 @@
 // - the Realtime Database REST API: GET/PUT/POST/DELETE /<path>.json?auth=<idToken>,
 //   on one JSON tree kept in a file (loaded at start, saved after each write).
 // Run: dotnet run --project stubs/FirebaseServer -- --urls http://127.0.0.1:5055
-//        [--data firebase-data.json] [--key K] [--email E] [--password P]
-// Account defaults are the values src/Services/FirebaseService.cs is configured with;
-// environment FIREBASE_DATA, FIREBASE_API_KEY, FIREBASE_EMAIL, FIREBASE_PASSWORD also work.
+//        [--data firebase-data.json] [--key K] [--email E] [--password P] [--token-seconds 3600]
+// Account defaults are the values src/Services/FirebaseService.cs is configured with; an idToken
+// lasts --token-seconds (Firebase: one hour). Environment FIREBASE_DATA, FIREBASE_API_KEY,
+// FIREBASE_EMAIL, FIREBASE_PASSWORD, FIREBASE_TOKEN_SECONDS also work.
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -22,10 +23,11 @@ var arquivo = Path.GetFullPath(Opcao("data", "FIREBASE_DATA", "firebase-data.jso
 var chave = Opcao("key", "FIREBASE_API_KEY", "YOUR_FIREBASE_API_KEY");
 var email = Opcao("email", "FIREBASE_EMAIL", "app-account@mail.example");
 var senha = Opcao("password", "FIREBASE_PASSWORD", "YOUR_FIREBASE_PASSWORD");
+var validade = int.Parse(Opcao("token-seconds", "FIREBASE_TOKEN_SECONDS", "3600"));
 
 var jsonOpcoes = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var trava = new object();
-var tokens = new HashSet<string>();
+var tokens = new Dictionary<string, DateTime>();   // idToken -> fim da validade (UTC)
 JsonNode? raiz = File.Exists(arquivo) && new FileInfo(arquivo).Length > 0
     ? JsonNode.Parse(File.ReadAllText(arquivo)) : null;
 var banco = new Banco(raiz, arquivo, jsonOpcoes);
@@ -61,18 +63,20 @@ app.Run(async ctx =>
         if (dados?["email"]?.ToString() != email || dados?["password"]?.ToString() != senha)
         { await Responder(400, Erro("INVALID_LOGIN_CREDENTIALS")); return; }
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-        lock (trava) tokens.Add(token);
+        lock (trava) tokens[token] = DateTime.UtcNow.AddSeconds(validade);
         await Responder(200, new JsonObject {
             ["kind"] = "identitytoolkit#VerifyPasswordResponse", ["localId"] = "stand-in-user",
             ["email"] = email, ["displayName"] = "", ["idToken"] = token, ["registered"] = true,
-            ["refreshToken"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)), ["expiresIn"] = "3600" }.ToJsonString());
+            ["refreshToken"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)), ["expiresIn"] = validade.ToString() }.ToJsonString());
         return;
     }
 
     if (!caminho.EndsWith(".json")) { await Responder(404, "{\"error\":\"Not found\"}"); return; }
-    bool autorizado;
-    lock (trava) autorizado = tokens.Contains(req.Query["auth"].ToString());
-    if (!autorizado) { await Responder(401, "{\"error\":\"Permission denied\"}"); return; }
+    DateTime fim;
+    bool conhecido;
+    lock (trava) conhecido = tokens.TryGetValue(req.Query["auth"].ToString(), out fim);
+    if (!conhecido) { await Responder(401, "{\"error\":\"Permission denied\"}"); return; }
+    if (DateTime.UtcNow >= fim) { await Responder(401, "{\"error\":\"Auth token is expired\"}"); return; }
 
     var partes = caminho[..^".json".Length].Split('/', StringSplitOptions.RemoveEmptyEntries);
     JsonNode? valor = null;

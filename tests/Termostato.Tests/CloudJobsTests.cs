@@ -13,7 +13,7 @@ public class CloudJobsTests
     [Fact]
     public void WifiMostraALeituraDaNuvemESoOsMenusDaNuvem()
     {
-        using var firebase = new FirebaseLocal();
+        using var firebase = new FirebaseLocal(validadeToken: 2);
         firebase.Leitura(Mac, "375|600|376|620|08|02|0", segundosAtras: 30);
         using var phone = new PhoneSession(firebase.Ambiente, FirebaseLocal.TermostatoSalvo);
 
@@ -28,6 +28,10 @@ public class CloudJobsTests
             Assert.Contains(item, menu);
         foreach (var item in new[] { "Configurar", "Calibrar Temperatura", "Tipo de Funcionamento", "Habilitar o Wi-Fi", "Testar Funcionamento" })
             Assert.Contains(item + " (desabilitado)", menu);
+
+        // O token do app já venceu (aqui em 2 s): a leitura seguinte entra de novo e chega.
+        firebase.Leitura(Mac, "380|600|376|620|08|02|0");
+        phone.WaitFor("\"38,0 °C\"");
     }
 
     [Fact]

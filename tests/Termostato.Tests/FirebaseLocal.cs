@@ -16,17 +16,20 @@ public sealed class FirebaseLocal : IDisposable
     readonly Process _process;
     readonly string _dir = Directory.CreateTempSubdirectory("firebase-").FullName;
     readonly HttpClient _http = new();
-    readonly string _token;
+    readonly string _senha;
 
     public string Url { get; }
 
-    public FirebaseLocal(string senha = "YOUR_FIREBASE_PASSWORD")
+    /// <param name="validadeToken">How long an idToken lasts, in seconds (Firebase: 3600).</param>
+    public FirebaseLocal(string senha = "YOUR_FIREBASE_PASSWORD", int validadeToken = 3600)
     {
+        _senha = senha;
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var dll = Path.Combine(PhoneSession.Root, "stubs/FirebaseServer/bin", configuration, "net10.0/FirebaseServer.dll");
         var info = new ProcessStartInfo("dotnet")
         {
-            ArgumentList = { dll, "--urls", "http://127.0.0.1:0", "--data", Path.Combine(_dir, "firebase.json"), "--password", senha },
+            ArgumentList = { dll, "--urls", "http://127.0.0.1:0", "--data", Path.Combine(_dir, "firebase.json"), "--password", senha,
+                "--token-seconds", validadeToken.ToString() },
             RedirectStandardOutput = true,
             WorkingDirectory = _dir,
         };
@@ -39,9 +42,14 @@ public sealed class FirebaseLocal : IDisposable
         };
         _process.BeginOutputReadLine();
         Url = url.Task.Wait(30000) ? url.Task.Result : throw new TimeoutException("the Firebase stand-in did not start");
+    }
+
+    /// <summary>A fresh idToken for each call, so a short token lifetime never gets in the test's way.</summary>
+    string Token()
+    {
         var login = _http.PostAsJsonAsync(Url + "v1/accounts:signInWithPassword?key=YOUR_FIREBASE_API_KEY",
-            new { email = "app-account@mail.example", password = senha }).Result;
-        _token = JsonDocument.Parse(login.Content.ReadAsStringAsync().Result).RootElement.GetProperty("idToken").GetString();
+            new { email = "app-account@mail.example", password = _senha }).Result;
+        return JsonDocument.Parse(login.Content.ReadAsStringAsync().Result).RootElement.GetProperty("idToken").GetString();
     }
 
     /// <summary>The phone's settings that point the app at this server (and keep Bluetooth off, so Início uses the cloud).</summary>
@@ -51,9 +59,9 @@ public sealed class FirebaseLocal : IDisposable
     };
 
     public void Put(string path, string json)
-        => _http.PutAsync($"{Url}{path}.json?auth={_token}", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        => _http.PutAsync($"{Url}{path}.json?auth={Token()}", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
 
-    public string Get(string path) => _http.GetStringAsync($"{Url}{path}.json?auth={_token}").Result;
+    public string Get(string path) => _http.GetStringAsync($"{Url}{path}.json?auth={Token()}").Result;
 
     /// <summary>The device's Principal/dados reading, taken that many seconds ago.</summary>
     public void Leitura(string mac, string valores, int segundosAtras = 0)
