@@ -138,13 +138,19 @@ public class CalibrarViewModel : BaseViewModel
         var device = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(guid)
                      ?? throw new InvalidOperationException("Falha ao reconectar ao termostato.");
 
-        if (!await _bluetoothService.RegistrarNotificacaoAsync(device))
-            throw new InvalidOperationException("Não foi possível registrar característica BLE.");
+        try
+        {
+            if (!await _bluetoothService.RegistrarNotificacaoAsync(device))
+                throw new InvalidOperationException("Não foi possível registrar característica BLE.");
 
-        await _bluetoothService.EnviaComando(cmd);
-        // The link is dropped after each command; navigation home happens only when every step
-        // succeeded.
-        await _bluetoothService.SafeDisconnectAsync();
+            await _bluetoothService.EnviaComando(cmd);
+        }
+        finally
+        {
+            // The link is dropped after each command, also when registering or sending failed;
+            // navigation home happens only when every step succeeded.
+            await _bluetoothService.SafeDisconnectAsync();
+        }
         await Microsoft.Maui.Controls.Shell.Current!.GoToAsync("//inicio");
     }
 }

@@ -224,7 +224,10 @@ namespace Privelor.ViewModels
             var notificationOk = await _bluetoothService.RegistrarNotificacaoAsync(device);
 
             if (!notificationOk)
+            {
+                await _bluetoothService.SafeDisconnectAsync();
                 throw new InvalidOperationException("Não foi possível registrar notificações BLE.");
+            }
 
             // Atualiza estado global
             _state.SetpointTemperaturaBlueState = SetpointTemperaturaBlue.ToString(CultureInfo.InvariantCulture);
@@ -248,7 +251,16 @@ namespace Privelor.ViewModels
             // For example, 37.7, 60, 8 and 2 give "*|p|37.7!60!8!2|@".
             var comando = $"*|p|{temp}!{hum}!{TempoMotorParadoBlue}!{TempoMotorLigadoBlue}|@";
 
-            await _bluetoothService.EnviaComando(comando);
+            try
+            {
+                await _bluetoothService.EnviaComando(comando);
+            }
+            catch
+            {
+                // A failed send drops the link too.
+                await _bluetoothService.SafeDisconnectAsync();
+                throw;
+            }
 
             // The link is dropped after the command is sent, and then the view returns to the
             // start page.

@@ -122,19 +122,23 @@ namespace Privelor.ViewModels
             // A failed registration stops the flow before anything is stored or sent.
             if (!await _bluetoothService.RegistrarNotificacaoAsync(device))
             {
+                await _bluetoothService.SafeDisconnectAsync();
                 await Application.Current.MainPage.DisplayAlert("Erro BLE", "Não foi possível registrar característica BLE.", "OK");
                 return;
             }
 
-            // Asked only after the device is reached and registered, so a refusal leaves the
-            // connection open without any change.
+            // Asked only after the device is reached and registered; a refusal drops the
+            // connection without any change.
             var confirm = await Application.Current.MainPage.DisplayAlert(
                 "Confirmação",
                 "Tem certeza que deseja desabilitar o Wi-Fi?",
                 "Sim", "Não");
 
             if (!confirm)
+            {
+                await _bluetoothService.SafeDisconnectAsync();
                 return;
+            }
 
             // The stored credentials are cleared before the command is sent, so they stay blank
             // here even if sending fails below.
@@ -153,12 +157,13 @@ namespace Privelor.ViewModels
             }
             catch (Exception ex)
             {
+                await _bluetoothService.SafeDisconnectAsync();
                 await Application.Current.MainPage.DisplayAlert("Erro BLE", ex.Message, "OK");
                 return;
             }
 
-            // Reached only when the command was sent without an exception. On error the page stays
-            // open.
+            // Reached only when the command was sent without an exception. On error the link is
+            // dropped and the page stays open.
             await _bluetoothService.SafeDisconnectAsync();
             await Shell.Current.GoToAsync("//inicio");
 
@@ -184,6 +189,14 @@ namespace Privelor.ViewModels
                 return;
             }
 
+            // '!' and '|' separate the fields of the "*|w|...|@@" frame; inside a network name or
+            // password they would cut the fields the thermostat receives.
+            if ((SSID + Password).IndexOfAny(new[] { '!', '|' }) >= 0)
+            {
+                await Application.Current.MainPage.DisplayAlert("Erro", "O SSID e a senha não podem conter '!' nem '|'.", "OK");
+                return;
+            }
+
             string deviceId = Preferences.Default.Get("DeviceId", string.Empty);
             if (string.IsNullOrWhiteSpace(deviceId))
             {
@@ -200,6 +213,7 @@ namespace Privelor.ViewModels
 
             if (!await _bluetoothService.RegistrarNotificacaoAsync(device))
             {
+                await _bluetoothService.SafeDisconnectAsync();
                 await Application.Current.MainPage.DisplayAlert("Erro BLE", "Não foi possível registrar característica BLE.", "OK");
                 return;
             }
@@ -240,6 +254,7 @@ namespace Privelor.ViewModels
             }
             catch (Exception ex)
             {
+                await _bluetoothService.SafeDisconnectAsync();
                 await Application.Current.MainPage.DisplayAlert("Erro BLE", ex.Message, "OK");
                 return;
             }

@@ -102,16 +102,22 @@ namespace Privelor.ViewModels
             var dispositivo = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(deviceId)
                                ?? throw new InvalidOperationException("Falha ao reconectar ao termostato.");
 
-            // Must run before EnviaComando, because it sets the write characteristic that
-            // EnviaComando needs. EnviaComando throws while that characteristic is unset.
-            var registrado = await _bluetoothService.RegistrarNotificacaoAsync(dispositivo);
-            if (!registrado)
-                throw new InvalidOperationException("Não foi possível registrar característica BLE.");
+            try
+            {
+                // Must run before EnviaComando, because it sets the write characteristic that
+                // EnviaComando needs. EnviaComando throws while that characteristic is unset.
+                var registrado = await _bluetoothService.RegistrarNotificacaoAsync(dispositivo);
+                if (!registrado)
+                    throw new InvalidOperationException("Não foi possível registrar característica BLE.");
 
-            await _bluetoothService.EnviaComando(cmd);
-            // Navigation waits for the disconnect, and SafeDisconnectAsync swallows its own
-            // exceptions.
-            await _bluetoothService.SafeDisconnectAsync();
+                await _bluetoothService.EnviaComando(cmd);
+            }
+            finally
+            {
+                // Also when registering or sending failed. Navigation waits for the disconnect,
+                // and SafeDisconnectAsync swallows its own exceptions.
+                await _bluetoothService.SafeDisconnectAsync();
+            }
 
             await Shell.Current.GoToAsync("//inicio");
         }

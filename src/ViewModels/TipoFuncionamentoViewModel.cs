@@ -88,11 +88,19 @@ namespace Privelor.ViewModels
             var dispositivo = await _bluetoothService.Adapter.ConnectToKnownDeviceAsync(deviceId)
                                ?? throw new InvalidOperationException("Falha ao reconectar ao termostato.");
 
-            var ok = await _bluetoothService.RegistrarNotificacaoAsync(dispositivo);
-            if (!ok) throw new InvalidOperationException("Não foi possível registrar característica BLE.");
+            try
+            {
+                var ok = await _bluetoothService.RegistrarNotificacaoAsync(dispositivo);
+                if (!ok) throw new InvalidOperationException("Não foi possível registrar característica BLE.");
 
-            var cmd = $"*|t|{novoTipo}|@";
-            await _bluetoothService.EnviaComando(cmd);
+                var cmd = $"*|t|{novoTipo}|@";
+                await _bluetoothService.EnviaComando(cmd);
+            }
+            finally
+            {
+                // As on the test screen, the link is dropped after the command, sent or not.
+                await _bluetoothService.SafeDisconnectAsync();
+            }
 
             // The shared state and the local property change only after EnviaComando returns
             // without throwing, so a failed send leaves the previous mode shown.

@@ -77,7 +77,19 @@ namespace Plugin.BLE
         public string Name { get; }
         public object NativeDevice { get; }
         public bool NoAlcance { get; set; }
-        public bool Conectado { get; set; }
+        bool _conectado;
+
+        /// <summary>The phone shows each change of the link, as its Bluetooth settings do.</summary>
+        public bool Conectado
+        {
+            get => _conectado;
+            set
+            {
+                if (_conectado != value)
+                    Dispositivos.Saida($"[{Name}] {(value ? "conectado" : "desconectado")}");
+                _conectado = value;
+            }
+        }
 
         /// <summary>The thermostat inside, or null for any other device.</summary>
         public TermostatoPrivelor TermostatoPrivelor { get; }

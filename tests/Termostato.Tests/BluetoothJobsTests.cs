@@ -135,8 +135,12 @@ public class BluetoothJobsTests
             phone.Send("menu Tipo de Funcionamento");
             phone.Send("tap " + Numero(phone.WaitFor(botao), botao));
             phone.WaitFor("Deseja mudar o tipo de funcionamento?");
+            var desde = phone.Output.Length;
             Ate(phone, "answer Sim", $"[{A}] recebeu *|t|{tipo}|@");
             phone.WaitFor("== Início ==");
+            // Como nas outras telas, a conexão do comando é solta antes de voltar ao Início.
+            var depois = phone.Output[desde..];
+            Assert.Contains($"[{A}] desconectado", depois[depois.IndexOf("recebeu")..]);
             phone.Send("menu Tipo de Funcionamento");
             phone.WaitFor($"[botão {botao}] [cor=#000000]");
         }
@@ -159,12 +163,20 @@ public class BluetoothJobsTests
         phone.Send("tap " + Numero(tela, "[botão Salvar]"));
         phone.WaitFor("[alerta] Erro: Digite o SSID.");
         phone.Send("answer OK");
+        phone.Send($"type {ssid} Sitio|2");
+        phone.Send("tap " + Numero(tela, "[botão Salvar]"));
+        phone.WaitFor("[alerta] Erro: O SSID e a senha não podem conter '!' nem '|'.");
+        phone.Send("answer OK");
         phone.Send($"type {ssid} Sitio");
         Ate(phone, "tap " + Numero(tela, "[botão Salvar]"), $"[{A}] recebeu *|w|Sitio!abc123!A1:B2:C3:D4:E5:F6|@@");
 
         phone.WaitFor("== Início ==");
         phone.Send("menu Habilitar o Wi-Fi");
-        phone.Send("tap " + Numero(phone.WaitFor("[botão Desabilitar]"), "[botão Desabilitar]"));
+        tela = phone.WaitFor("[botão Desabilitar]");
+        phone.Send("tap " + Numero(tela, "[botão Desabilitar]"));
+        phone.WaitFor("Tem certeza que deseja desabilitar o Wi-Fi?");
+        Ate(phone, "answer Não", $"[{A}] desconectado");
+        phone.Send("tap " + Numero(tela, "[botão Desabilitar]"));
         phone.WaitFor("Tem certeza que deseja desabilitar o Wi-Fi?");
         Ate(phone, "answer Sim", $"[{A}] recebeu *|d|0|@@");
     }
