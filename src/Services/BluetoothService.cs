@@ -83,6 +83,10 @@ namespace Privelor.Services
                 if (_writeCharacteristic is null || !_writeCharacteristic.CanWrite)
                     return false;
 
+                // The handler leaves the characteristic of an earlier registration (or of a failed
+                // one) first, so each notification is raised once.
+                if (_dataCharacteristic != null)
+                    _dataCharacteristic.ValueUpdated -= OnDadosRecebidos;
                 _dataCharacteristic = await service
                     .GetCharacteristicAsync(Guid.Parse("6E400003-B5A3-F393-E0A9-E50E24DCCA9E"));
                 if (_dataCharacteristic is null || !_dataCharacteristic.CanUpdate)

@@ -23,6 +23,9 @@ namespace Privelor.ViewModels
         private readonly BluetoothService _bluetoothService;
         private readonly FirebaseService _firebaseService;
         private IDevice? _dispositivoConectado;
+        // The notify characteristic and the one handler this view model keeps on it.
+        private ICharacteristic? _notifyChar;
+        private EventHandler<CharacteristicUpdatedEventArgs>? _notifyHandler;
         private Timer? timerBlueWifi;
         private Timer? _timerPontinhos;
         private int _etapaPontinhos = 0;
@@ -124,9 +127,9 @@ namespace Privelor.ViewModels
             });
             OnPropertyChanged(nameof(CancelarProcurarDispositivoCommand));
 
-            // AutoReset is off and MonitorarBlueWifiAsync restarts the timer in its finally, so
-            // checks never overlap. Each check runs 5 s after the previous one ends, however long
-            // that one took.
+            // AutoReset is off and MonitorarBlueWifiAsync stops the timer when it starts and
+            // restarts it in its finally, so checks never overlap. Each check runs 5 s after the
+            // previous one ends, however long that one took.
             timerBlueWifi = new Timer(5000) { AutoReset = false }; // Executa apenas uma vez por vez
 
             timerBlueWifi.Elapsed += async (_, _) =>
@@ -159,6 +162,8 @@ namespace Privelor.ViewModels
             WeakReferenceMessenger.Default.Unregister<CommunityToolkit.Mvvm.Messaging.Messages.ValueChangedMessage<bool>>(this);
             _bluetoothService.DadosRecebidosDoScan -= OnDeviceFound;
             _bluetoothService.DadosRecebidos -= ProcessarDadosRecebidos;
+            if (_notifyChar != null)
+                _notifyChar.ValueUpdated -= _notifyHandler;
 
             // Solta o termostato: conectado, ele seguiria notificando este VM fora da tela, que
             // gravaria no AppState os quadros de um termostato que talvez já não seja o padrão.
@@ -170,6 +175,10 @@ namespace Privelor.ViewModels
         {
             try
             {
+                // A check started directly, like the first one, keeps the timer from starting
+                // another until this one ends.
+                timerBlueWifi?.Stop();
+
                 // While the scan list is open the periodic check does nothing, so it won't connect
                 // or fall back to cloud in the middle of a selection. The finally still restarts
                 // the timer.
@@ -265,12 +274,15 @@ namespace Privelor.ViewModels
             try
             {
                 // Connects by the Plugin.BLE GUID stored in BleGuid, not by DeviceId. If this
-                // hasn't completed within 5000 ms, the cloud path is used instead.
-                var connectTask = _bluetoothService.Adapter.ConnectToKnownDeviceAsync(guid, new ConnectParameters());
+                // hasn't completed within 5000 ms, the attempt is cancelled and the cloud path is
+                // used instead.
+                using var cancelarConexao = new CancellationTokenSource();
+                var connectTask = _bluetoothService.Adapter.ConnectToKnownDeviceAsync(guid, new ConnectParameters(), cancelarConexao.Token);
 
                 var timeoutTask = Task.Delay(5000);
                 if (await Task.WhenAny(connectTask, timeoutTask) != connectTask)
                 {
+                    cancelarConexao.Cancel();
                     await BuscarDadosViaWifiAsync();
                     return;
                 }
@@ -305,9 +317,15 @@ namespace Privelor.ViewModels
             {
                 var notifyChar = await (await device.GetServiceAsync(SERVICE_UUID)).GetCharacteristicAsync(NOTIFY_UUID);
 
+                // Each check reconnects and subscribes again, so the previous handler is removed
+                // first and only one stays attached.
+                if (_notifyChar != null)
+                    _notifyChar.ValueUpdated -= _notifyHandler;
+                _notifyChar = notifyChar;
+
                 // ValueUpdated fires off the UI thread. The bytes are decoded here, and parsing is
                 // posted to the main thread because it sets bound properties.
-                notifyChar.ValueUpdated += (_, args) =>
+                _notifyHandler = (_, args) =>
                 {
                     string txt = Encoding.UTF8.GetString(args.Characteristic.Value);
                     MainThread.BeginInvokeOnMainThread(() =>
@@ -315,6 +333,7 @@ namespace Privelor.ViewModels
                         ProcessarDadosRecebidos(txt);
                     });
                 };
+                notifyChar.ValueUpdated += _notifyHandler;
                 await notifyChar.StartUpdatesAsync();
 
                 // Reads the current value once so the screen fills without waiting for the first

@@ -267,6 +267,20 @@ public class BluetoothJobsTests
     }
 
     [Fact]
+    public async Task RegistrarDeNovoDeixaUmAvisoPorQuadro()
+    {
+        var gravador = new Gravador();
+        var bluetooth = new BluetoothService();
+        var recebidos = new List<string>();
+        bluetooth.DadosRecebidos += recebidos.Add;
+        Assert.True(await bluetooth.RegistrarNotificacaoAsync(gravador));
+        Assert.True(await bluetooth.RegistrarNotificacaoAsync(gravador));
+
+        gravador.Notificar("37560037760008021052");
+        Assert.Equal(["37560037760008021052"], recebidos);
+    }
+
+    [Fact]
     public void ConfigurarPassosNaoSaemDosLimites()
     {
         var maximos = Configurar("40", "100", "12", "60");
@@ -321,15 +335,20 @@ public class BluetoothJobsTests
                 throw new TimeoutException($"\"{texto}\" não apareceu; o celular imprimiu:\n{phone.Output[desde..]}");
     }
 
-    /// <summary>A device whose one characteristic records each write.</summary>
+    /// <summary>A device whose one characteristic records each write and notifies what it is given.</summary>
     sealed class Gravador : IDevice, IService, ICharacteristic
     {
         public List<byte[]> Escritas { get; } = [];
-        public event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated { add { } remove { } }
+        public event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated;
+        public void Notificar(string quadro)
+        {
+            Value = Encoding.UTF8.GetBytes(quadro);
+            ValueUpdated?.Invoke(this, new CharacteristicUpdatedEventArgs(this));
+        }
         public Guid Id => Guid.Empty;
         public string Name => "Gravador";
         public object NativeDevice => null;
-        public byte[] Value => [];
+        public byte[] Value { get; private set; } = [];
         public bool CanRead => false;
         public bool CanWrite => true;
         public bool CanUpdate => true;
