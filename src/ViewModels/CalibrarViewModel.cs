@@ -101,8 +101,9 @@ public class CalibrarViewModel : BaseViewModel
                 (ResetarCommand as Command)?.ChangeCanExecute();
             }
         };
-        AumentarCommand = CreateCommand(() => Task.Run(() => Calibracao += 0.1));
-        DiminuirCommand = CreateCommand(() => Task.Run(() => Calibracao -= 0.1));
+        // The step runs on the calling (UI) thread: bound state and CanExecute change there only.
+        AumentarCommand = CreateCommand(() => { Calibracao += 0.1; return Task.CompletedTask; });
+        DiminuirCommand = CreateCommand(() => { Calibracao -= 0.1; return Task.CompletedTask; });
         ResetarCommand = CreateCommand(async () =>
         {
             if (!await Microsoft.Maui.Controls.Application.Current!.MainPage!.DisplayAlert("Confirmar", "Deseja resetar a calibração atual?", "Sim", "Não"))

@@ -34,9 +34,10 @@ namespace Privelor.Views
                     while (!cts.IsCancellationRequested)
                     {
                         // Repeats every 150 ms while held; one second adds six more 0.1 steps
-                        // after the first.
+                        // after the first. Each step runs on the main thread, where the bound
+                        // value lives.
                         await Task.Delay(150, cts.Token);
-                        action();
+                        MainThread.BeginInvokeOnMainThread(action);
                     }
                 }
                 catch (TaskCanceledException) { }

@@ -46,8 +46,8 @@ public partial class ConfigurarPage : ContentPage
         // executa imediatamente na primeira pressão
         action();
 
-        // The loop runs on a thread-pool thread, so every step after the first executes the
-        // command off the main thread.
+        // The loop waits on a thread-pool thread; every step after the first is posted to the
+        // main thread, where the command changes bound state.
         _ = Task.Run(async () =>
         {
             try
@@ -57,7 +57,7 @@ public partial class ConfigurarPage : ContentPage
                 await Task.Delay(500, ct); // aguarda 500ms antes de começar a repetir
                 while (!ct.IsCancellationRequested)
                 {
-                    action();
+                    MainThread.BeginInvokeOnMainThread(action);
                     await Task.Delay(100, ct); // repete a cada 100ms
                 }
             }
