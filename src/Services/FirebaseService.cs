@@ -100,8 +100,9 @@ namespace Privelor.Services
                 // 1) Autentica (obtém chave de autenticação no Firebase)
                 await AutenticarAsync().ConfigureAwait(false);
 
-                // 2) Recupera o MAC do termostato a partir do Preferences
-                var mac = Preferences.Default
+                // 2) Recupera o MAC do termostato a partir do Preferences (em modo demo, o nó de
+                //    demonstração, o mesmo que GetChocasAsync lê)
+                var mac = _state.ModoDemonstracao ? "Google" : Preferences.Default
                                      .Get("DeviceId", string.Empty);
 
                 if (string.IsNullOrWhiteSpace(mac))
@@ -176,8 +177,8 @@ namespace Privelor.Services
             await AutenticarAsync().ConfigureAwait(false);
 
             // 2) Recupera o MAC do termostato do Preferences
-            //    (o mesmo que você usou no SaveChocaAsync)
-            string mac = Preferences.Default.Get("DeviceId", string.Empty);
+            //    (o mesmo que você usou no SaveChocaAsync; em modo demo, o nó de demonstração)
+            string mac = _state.ModoDemonstracao ? "Google" : Preferences.Default.Get("DeviceId", string.Empty);
             if (string.IsNullOrWhiteSpace(mac))
                 throw new InvalidOperationException("Nenhum termostato salvo.");
 

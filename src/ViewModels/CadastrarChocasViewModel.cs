@@ -93,7 +93,7 @@ public class CadastrarChocasViewModel : BaseViewModel, IQueryAttributable
     public void ApplyQueryAttributes(IDictionary<string, object> query)
     {
         // Only a non-blank string Id loads a record; anything else leaves the form as a new
-        // record. The load is not awaited.
+        // record. The load is not awaited; it handles its own failures.
         if (query.TryGetValue("Id", out var value) && value is string id)
         {
             if (!string.IsNullOrWhiteSpace(id))
@@ -115,8 +115,9 @@ public class CadastrarChocasViewModel : BaseViewModel, IQueryAttributable
             // so stored Nascimento, DesligarGrade and Ovoscopia are not overwritten by derived
             // dates during load.
             _isLoading = true;
+            // GetChocasAsync answers an empty list when the fetch fails, so a failed fetch and an
+            // unknown id look alike.
             var chocas = await _firebaseService.GetChocasAsync();
-            // An unknown id leaves the fields unchanged, but _chocaId stays set.
             if (chocas.TryGetValue(id, out var choca))
             {
                 Especie = choca.Especie;
@@ -149,6 +150,15 @@ public class CadastrarChocasViewModel : BaseViewModel, IQueryAttributable
                 // Ferteis is not read from the record; it is always recomputed from the counts.
                 UpdateFerteis();
             }
+            else
+                throw new KeyNotFoundException("Não foi possível carregar esta choca.");
+        }
+        catch (Exception ex)
+        {
+            // The form would stay blank with _chocaId set, and Salvar would overwrite the stored
+            // record with empty fields: the form is closed instead.
+            await Application.Current.MainPage.DisplayAlert("Erro ao carregar", ex.Message, "OK");
+            await Shell.Current.GoToAsync("..");
         }
         finally
         {

@@ -90,6 +90,19 @@ public class CloudJobsTests
         phone.WaitFor("Deseja realmente excluir esta choca?");
         phone.Send("answer Sim");
         firebase.Aguardar(chocas, v => v == "null");
+
+        // Excluída em outro celular depois de listada: abri-la avisa e volta, em vez de um
+        // formulário em branco que Salvar gravaria por cima.
+        firebase.Put($"{chocas}/outra", """{"especie": "Pato", "totalOvos": "8"}""");
+        phone.Send("back");
+        phone.Send("menu Minhas Chocas");
+        screen = phone.WaitFor("\"Pato\"");
+        firebase.Put($"{chocas}/outra", "null");
+        phone.Send("tap " + Numero(screen, "\"Pato\""));
+        phone.WaitFor("[alerta] Erro ao carregar: Não foi possível carregar esta choca.");
+        phone.Send("answer OK");
+        phone.WaitFor("[botão add.png]");
+        Assert.Equal("null", firebase.Get(chocas));
     }
 
     [Fact]
