@@ -29,6 +29,15 @@ public class MainActivity : MauiAppCompatActivity
     private FirebaseService _firebaseService;
 
     /// <summary>
+    /// The push client is one object for the whole process, so each activity keeps its handlers
+    /// here and takes them off in OnDestroy; a recreated activity would otherwise add its own
+    /// beside the old ones.
+    /// </summary>
+    private FirebasePushNotificationTokenEventHandler? _aoAtualizarToken;
+    private FirebasePushNotificationDataEventHandler? _aoReceberNotificacao;
+    private FirebasePushNotificationResponseEventHandler? _aoAbrirNotificacao;
+
+    /// <summary>
     /// Request codes tell the permission and activity-result callbacks apart, so they must stay
     /// distinct.
     /// </summary>
@@ -120,7 +129,7 @@ public class MainActivity : MauiAppCompatActivity
         }
 
         // Salva token quando atualizado (re-registra se já tiver device)
-        CrossFirebasePushNotification.Current.OnTokenRefresh += async (s, e) =>
+        CrossFirebasePushNotification.Current.OnTokenRefresh += _aoAtualizarToken = async (s, e) =>
         {
             var token = e.Token;
 
@@ -140,7 +149,7 @@ public class MainActivity : MauiAppCompatActivity
         }
 
         // Notificação recebida com app em foreground
-        CrossFirebasePushNotification.Current.OnNotificationReceived += (s, e) =>
+        CrossFirebasePushNotification.Current.OnNotificationReceived += _aoReceberNotificacao = (s, e) =>
         {
             var title = e.Data.TryGetValue("title", out var t) ? t?.ToString() : "Sem título";
             var body = e.Data.TryGetValue("body", out var b) ? b?.ToString() : "Sem mensagem";
@@ -160,7 +169,7 @@ public class MainActivity : MauiAppCompatActivity
         };
 
         // Notificação aberta (app em background ou fechado)
-        CrossFirebasePushNotification.Current.OnNotificationOpened += (s, e) =>
+        CrossFirebasePushNotification.Current.OnNotificationOpened += _aoAbrirNotificacao = (s, e) =>
         {
             // Only the value "logs" navigates; any other value is ignored.
             if (e.Data.TryGetValue("navigateTo", out var nav) && nav?.ToString() == "logs")
@@ -211,6 +220,14 @@ public class MainActivity : MauiAppCompatActivity
     protected override void OnResume()
     {
         base.OnResume();
+    }
+
+    protected override void OnDestroy()
+    {
+        CrossFirebasePushNotification.Current.OnTokenRefresh -= _aoAtualizarToken;
+        CrossFirebasePushNotification.Current.OnNotificationReceived -= _aoReceberNotificacao;
+        CrossFirebasePushNotification.Current.OnNotificationOpened -= _aoAbrirNotificacao;
+        base.OnDestroy();
     }
 
     /// <summary>
@@ -315,8 +332,9 @@ public class MainActivity : MauiAppCompatActivity
             resId = Resource.Raw.alerta2; // fallback
         }
 
-        // A new player is created for each notification.
+        // A new player is created for each notification and released when its sound ends.
         var player = MediaPlayer.Create(this, resId);
+        player.Completion += (_, _) => player.Release();
 
         player.Start();
     }

@@ -158,7 +158,16 @@ namespace Android.Media
     {
         public int ResourceId { get; private set; }
         public static MediaPlayer Create(Android.Content.Context context, int resid) => new MediaPlayer { ResourceId = resid };
-        public void Start() => Android.Phone.PhoneLog.Write("[som] tocando " + Android.Content.Res.Resources.NameOf(ResourceId, "raw"));
+        public event EventHandler Completion;
+
+        /// <summary>The phone plays no audio: the sound ends as soon as it starts.</summary>
+        public void Start()
+        {
+            Android.Phone.PhoneLog.Write("[som] tocando " + Android.Content.Res.Resources.NameOf(ResourceId, "raw"));
+            Completion?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void Release() { }
     }
 }
 

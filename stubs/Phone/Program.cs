@@ -28,7 +28,8 @@ static class Phone
         ["date"] = ("date <n> <dd/MM/yyyy>  picks a date in date picker n", a => Ui.Run(() => Screen.Date(Screen.Find(Word(a, 0)), Word(a, 1)))),
         ["slide"] = ("slide <n> <value>  moves slider n to value", a => Ui.Run(() => Screen.Slide(Screen.Find(Word(a, 0)), Word(a, 1)))),
         ["answer"] = ("answer <button>  presses a button of the open alert or system prompt", Answer),
-        ["back"] = ("back  presses Android's Back button", _ => Ui.Run(Back)),
+        ["back"] = ("back  presses Android's Back button (unhandled, Android closes the app's screen)", _ => Ui.Run(Back)),
+        ["launch"] = ("launch  opens the app again after Back closed it (same process, new activity)", _ => Launch()),
         ["wait"] = ("wait <ms>  lets the app run that long", ms => Thread.Sleep(int.Parse(ms))),
         ["channels"] = ("channels  lists the app's notification channels", _ => Channels()),
         ["quit"] = ("quit  closes the app and the phone", _ => Quit()),
@@ -42,13 +43,25 @@ static class Phone
         SetHost(typeof(Preferences), "SetDefault", new PhonePreferences());
 
         var app = Assembly.Load("Termostato").GetTypes();
-        Activity = Ui.Run(() =>
+        Ui.Run(() =>
         {
             var application = (Android.App.Application)Activator.CreateInstance(
                 app.Single(t => t.IsDefined(typeof(Android.App.ApplicationAttribute))), IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer);
             application.OnCreate();
-            var activity = (Android.App.Activity)Activator.CreateInstance(
-                app.Single(t => t.GetCustomAttribute<Android.App.ActivityAttribute>()?.MainLauncher == true));
+        });
+        Launch();
+    }
+
+    /// <summary>Android starts the MainLauncher activity: created, then resumed.</summary>
+    static void Launch()
+    {
+        if (Activity != null)
+            throw new ArgumentException("o app já está aberto");
+        var launcher = Assembly.Load("Termostato").GetTypes()
+            .Single(t => t.GetCustomAttribute<Android.App.ActivityAttribute>()?.MainLauncher == true);
+        Activity = Ui.Run(() =>
+        {
+            var activity = (Android.App.Activity)Activator.CreateInstance(launcher);
             activity.Intent = new Intent("android.intent.action.MAIN");
             activity.PerformCreate(null);
             activity.PerformResume();
@@ -138,8 +151,15 @@ static class Phone
 
     static void Back()
     {
+        if (Activity == null)
+            throw new ArgumentException("o app está fechado (launch o abre)");
         if (!Application.Current.Windows[0].Page.SendBackButtonPressed())
-            PhoneLog.Write("(o app não tratou Voltar: o Android fecharia a tela)");
+        {
+            // Android closes the activity; the process, and the app's singletons, live on.
+            Activity.PerformDestroy();
+            Activity = null;
+            PhoneLog.Write("(o app não tratou Voltar: o Android fechou a tela; launch a abre de novo)");
+        }
     }
 
     static void Channels()
@@ -150,7 +170,8 @@ static class Phone
 
     static void Quit()
     {
-        Ui.Run(Activity.PerformDestroy);
+        if (Activity != null)
+            Ui.Run(Activity.PerformDestroy);
         Environment.Exit(0);
     }
 }

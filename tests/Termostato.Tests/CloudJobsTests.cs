@@ -148,5 +148,12 @@ public class CloudJobsTests
         Assert.Contains("1. title=Alerta;", phone.Send("notifications"));
         phone.Send("open 1");
         Assert.Contains("== Logs ==", phone.WaitFor("\"Logs\" [cor=#FFFFFF]"));
+
+        // Voltar fecha a tela e o app é aberto de novo no mesmo processo: um só alerta e um só som.
+        phone.Send("back");
+        phone.WaitFor("== Início ==");
+        phone.Send("back");
+        phone.Send("launch");
+        Assert.Single(Regex.Matches(phone.Send("notify title=De novo;body=Reaberto"), "tocando"));
     }
 }
