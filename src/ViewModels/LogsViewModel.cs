@@ -201,11 +201,11 @@ public class LogsViewModel : BaseViewModel
     {
         get
         {
-            // FilteredLogs is sorted newest first, so First() is the most recent reading and
-            // Last() the oldest.
+            // FilteredLogs is sorted newest first, so the period starts at Last(), the oldest
+            // reading, and ends at First(), the most recent.
             if (FilteredLogs.Count == 0) return "Período: —";
-            var inicio = FilteredLogs.First().Timestamp;
-            var fim = FilteredLogs.Last().Timestamp;
+            var inicio = FilteredLogs.Last().Timestamp;
+            var fim = FilteredLogs.First().Timestamp;
             return $"Período: {inicio:dd/MM/yyyy HH:mm} à {fim:dd/MM/yyyy HH:mm}";
         }
     }

@@ -215,7 +215,7 @@ public partial class CadastrarChocasPage : ContentPage
 
         var busyOverlay = new BoxView { BackgroundColor = Color.FromArgb("#80000000") };
         busyOverlay.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsBusy"));
-        Grid.SetRowSpan(busyOverlay, 1);
+        Grid.SetRowSpan(busyOverlay, 2);
         Grid.SetColumnSpan(busyOverlay, 1);
         rootGrid.Children.Add(busyOverlay);
 
@@ -229,6 +229,7 @@ public partial class CadastrarChocasPage : ContentPage
         };
         busyIndicator.SetBinding(ActivityIndicator.IsRunningProperty, new Binding("IsBusy"));
         busyIndicator.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsBusy"));
+        Grid.SetRowSpan(busyIndicator, 2);
         rootGrid.Children.Add(busyIndicator);
 
         Content = rootGrid;
