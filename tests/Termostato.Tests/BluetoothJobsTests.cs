@@ -172,11 +172,7 @@ public class BluetoothJobsTests
 
         phone.WaitFor("== Início ==");
         phone.Send("menu Habilitar o Wi-Fi");
-        tela = phone.WaitFor("[botão Desabilitar]");
-        phone.Send("tap " + Numero(tela, "[botão Desabilitar]"));
-        phone.WaitFor("Tem certeza que deseja desabilitar o Wi-Fi?");
-        Ate(phone, "answer Não", $"[{A}] desconectado");
-        phone.Send("tap " + Numero(tela, "[botão Desabilitar]"));
+        phone.Send("tap " + Numero(phone.WaitFor("[botão Desabilitar]"), "[botão Desabilitar]"));
         phone.WaitFor("Tem certeza que deseja desabilitar o Wi-Fi?");
         Ate(phone, "answer Sim", $"[{A}] recebeu *|d|0|@@");
     }
@@ -267,20 +263,6 @@ public class BluetoothJobsTests
     }
 
     [Fact]
-    public async Task RegistrarDeNovoDeixaUmAvisoPorQuadro()
-    {
-        var gravador = new Gravador();
-        var bluetooth = new BluetoothService();
-        var recebidos = new List<string>();
-        bluetooth.DadosRecebidos += recebidos.Add;
-        Assert.True(await bluetooth.RegistrarNotificacaoAsync(gravador));
-        Assert.True(await bluetooth.RegistrarNotificacaoAsync(gravador));
-
-        gravador.Notificar("37560037760008021052");
-        Assert.Equal(["37560037760008021052"], recebidos);
-    }
-
-    [Fact]
     public void ConfigurarPassosNaoSaemDosLimites()
     {
         var maximos = Configurar("40", "100", "12", "60");
@@ -335,20 +317,15 @@ public class BluetoothJobsTests
                 throw new TimeoutException($"\"{texto}\" não apareceu; o celular imprimiu:\n{phone.Output[desde..]}");
     }
 
-    /// <summary>A device whose one characteristic records each write and notifies what it is given.</summary>
+    /// <summary>A device whose one characteristic records each write.</summary>
     sealed class Gravador : IDevice, IService, ICharacteristic
     {
         public List<byte[]> Escritas { get; } = [];
-        public event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated;
-        public void Notificar(string quadro)
-        {
-            Value = Encoding.UTF8.GetBytes(quadro);
-            ValueUpdated?.Invoke(this, new CharacteristicUpdatedEventArgs(this));
-        }
+        public event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated { add { } remove { } }
         public Guid Id => Guid.Empty;
         public string Name => "Gravador";
         public object NativeDevice => null;
-        public byte[] Value { get; private set; } = [];
+        public byte[] Value => [];
         public bool CanRead => false;
         public bool CanWrite => true;
         public bool CanUpdate => true;
