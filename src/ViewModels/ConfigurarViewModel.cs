@@ -219,52 +219,45 @@ namespace Privelor.ViewModels
             if (device == null)
                 throw new InvalidOperationException("Falha ao reconectar ao termostato.");
 
-            // Notifications are registered before the command is sent. Any failure up to this
-            // point leaves AppState unchanged.
-            var notificationOk = await _bluetoothService.RegistrarNotificacaoAsync(device);
-
-            if (!notificationOk)
-            {
-                await _bluetoothService.SafeDisconnectAsync();
-                throw new InvalidOperationException("Não foi possível registrar notificações BLE.");
-            }
-
-            // Atualiza estado global
-            _state.SetpointTemperaturaBlueState = SetpointTemperaturaBlue.ToString(CultureInfo.InvariantCulture);
-            // These are written with the invariant culture so the constructor's invariant parse
-            // reads them back.
-            _state.SetpointUmidadeBlueState = SetpointUmidadeBlue.ToString(CultureInfo.InvariantCulture);
-
-            // The plain setpoint strings get the same values as the Blue ones.
-            _state.SetpointTemperaturaState = SetpointTemperaturaBlue.ToString(CultureInfo.InvariantCulture);
-            _state.SetpointUmidadeState = SetpointUmidadeBlue.ToString(CultureInfo.InvariantCulture);
-
-            _state.TempoMotorParadoBlueState = TempoMotorParadoBlue.ToString();
-            _state.TempoMotorLigadoBlueState = TempoMotorLigadoBlue.ToString();
-
-            // "0.#" keeps at most one decimal and drops a zero one. For example, 60.0 gives "60"
-            // and 37.800000000000004 gives "37.8".
-            var temp = SetpointTemperaturaBlue.ToString("0.#", CultureInfo.InvariantCulture);
-            var hum = SetpointUmidadeBlue.ToString("0.#", CultureInfo.InvariantCulture);
-
-            // The fields are in this order: temperature, humidity, motor off time, motor on time.
-            // For example, 37.7, 60, 8 and 2 give "*|p|37.7!60!8!2|@".
-            var comando = $"*|p|{temp}!{hum}!{TempoMotorParadoBlue}!{TempoMotorLigadoBlue}|@";
-
             try
             {
+                // Notifications are registered before the command is sent. Any failure up to this
+                // point leaves AppState unchanged.
+                var notificationOk = await _bluetoothService.RegistrarNotificacaoAsync(device);
+
+                if (!notificationOk)
+                    throw new InvalidOperationException("Não foi possível registrar notificações BLE.");
+
+                // Atualiza estado global
+                _state.SetpointTemperaturaBlueState = SetpointTemperaturaBlue.ToString(CultureInfo.InvariantCulture);
+                // These are written with the invariant culture so the constructor's invariant parse
+                // reads them back.
+                _state.SetpointUmidadeBlueState = SetpointUmidadeBlue.ToString(CultureInfo.InvariantCulture);
+
+                // The plain setpoint strings get the same values as the Blue ones.
+                _state.SetpointTemperaturaState = SetpointTemperaturaBlue.ToString(CultureInfo.InvariantCulture);
+                _state.SetpointUmidadeState = SetpointUmidadeBlue.ToString(CultureInfo.InvariantCulture);
+
+                _state.TempoMotorParadoBlueState = TempoMotorParadoBlue.ToString();
+                _state.TempoMotorLigadoBlueState = TempoMotorLigadoBlue.ToString();
+
+                // "0.#" keeps at most one decimal and drops a zero one. For example, 60.0 gives "60"
+                // and 37.800000000000004 gives "37.8".
+                var temp = SetpointTemperaturaBlue.ToString("0.#", CultureInfo.InvariantCulture);
+                var hum = SetpointUmidadeBlue.ToString("0.#", CultureInfo.InvariantCulture);
+
+                // The fields are in this order: temperature, humidity, motor off time, motor on time.
+                // For example, 37.7, 60, 8 and 2 give "*|p|37.7!60!8!2|@".
+                var comando = $"*|p|{temp}!{hum}!{TempoMotorParadoBlue}!{TempoMotorLigadoBlue}|@";
+
                 await _bluetoothService.EnviaComando(comando);
             }
-            catch
+            finally
             {
-                // A failed send drops the link too.
+                // The link is dropped after the command, also when registering or sending failed,
+                // and then the view returns to the start page.
                 await _bluetoothService.SafeDisconnectAsync();
-                throw;
             }
-
-            // The link is dropped after the command is sent, and then the view returns to the
-            // start page.
-            await _bluetoothService.SafeDisconnectAsync();
 
             await Shell.Current.GoToAsync("//inicio");
         }
