@@ -16,6 +16,9 @@ static class Phone
     public static readonly UiLoop Ui = new();
     public static Android.App.Activity Activity { get; private set; }
 
+    /// <summary>The app's types, where Android finds its Application and its MainLauncher activity.</summary>
+    static readonly Type[] App = Assembly.Load("Termostato").GetTypes();
+
     /// <summary>The typed commands: name, usage shown by help, and what it does with the rest of the line.</summary>
     public static readonly Dictionary<string, (string Usage, Action<string> Run)> Commands = new()
     {
@@ -42,11 +45,10 @@ static class Phone
         SetHost(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => Ui.IsUiThread), (Action<Action>)(work => Ui.Dispatch(work)));
         SetHost(typeof(Preferences), "SetDefault", new PhonePreferences());
 
-        var app = Assembly.Load("Termostato").GetTypes();
         Ui.Run(() =>
         {
             var application = (Android.App.Application)Activator.CreateInstance(
-                app.Single(t => t.IsDefined(typeof(Android.App.ApplicationAttribute))), IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer);
+                App.Single(t => t.IsDefined(typeof(Android.App.ApplicationAttribute))), IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer);
             application.OnCreate();
         });
         Launch();
@@ -57,8 +59,7 @@ static class Phone
     {
         if (Activity != null)
             throw new ArgumentException("o app já está aberto");
-        var launcher = Assembly.Load("Termostato").GetTypes()
-            .Single(t => t.GetCustomAttribute<Android.App.ActivityAttribute>()?.MainLauncher == true);
+        var launcher = App.Single(t => t.GetCustomAttribute<Android.App.ActivityAttribute>()?.MainLauncher == true);
         Activity = Ui.Run(() =>
         {
             var activity = (Android.App.Activity)Activator.CreateInstance(launcher);
