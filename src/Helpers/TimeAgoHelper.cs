@@ -7,10 +7,10 @@ namespace Privelor.Helpers
     {
         public static (string text, Color color) FormatTimeAgo(long lastTimestampSeconds)
         {
-            var lastUtc = DateTime.Now;
+            var now = DateTime.Now;
             var dt = DateTimeOffset.FromUnixTimeSeconds(lastTimestampSeconds)
                                   .LocalDateTime;
-            var diff = lastUtc - dt;
+            var diff = now - dt;
 
             int totalSeconds = (int)Math.Floor(diff.TotalSeconds);
             int totalMinutes = (int)Math.Floor(diff.TotalMinutes);
@@ -29,27 +29,27 @@ namespace Privelor.Helpers
             {
                 int m = totalMinutes;
                 int s = totalSeconds - (m * 60);
-                txt = $"Conectado via Wi-Fi – Há {m}m {Zo(s)}s";
+                txt = $"Conectado via Wi-Fi – Há {m}m {TwoDigits(s)}s";
                 col = Microsoft.Maui.Graphics.Colors.Orange;
             }
             else if (totalHours < 24)
             {
                 int h = totalHours;
                 int m = totalMinutes - (h * 60);
-                txt = $"Conectado via Wi-Fi – Há {h}h {Zo(m)}m";
+                txt = $"Conectado via Wi-Fi – Há {h}h {TwoDigits(m)}m";
                 col = Microsoft.Maui.Graphics.Colors.Red;
             }
             else
             {
                 int d = totalDays;
                 int h = totalHours - (d * 24);
-                txt = $"Conectado via Wi-Fi – Há {d}d {Zo(h)}h";
+                txt = $"Conectado via Wi-Fi – Há {d}d {TwoDigits(h)}h";
                 col = Microsoft.Maui.Graphics.Colors.Red;
             }
 
             return (txt, col);
         }
 
-        internal static string Zo(int v) => v.ToString("D2");
+        internal static string TwoDigits(int v) => v.ToString("D2");
     }
 }

@@ -233,12 +233,12 @@ public class CadastrarChocasViewModel : BaseViewModel, IQueryAttributable
     {
         // Empty or non-numeric counts count as zero.
         var hatched = int.TryParse(Nasceram, out var h) ? h : 0;
-        var alive = int.TryParse(Morreram, out var a) ? a : 0;
+        var died = int.TryParse(Morreram, out var m) ? m : 0;
         var deadEmbryos = int.TryParse(OvoscopiaEmbriaoMorto, out var d) ? d : 0;
 
         // Losses are Morreram plus OvoscopiaEmbriaoMorto. Example: Nasceram 8, Morreram 1,
         // EmbriaoMorto 3 gives losses 4 and a total of 12, labelled "8 - 67%" and "4 - 33%".
-        float dead = alive + deadEmbryos;
+        float dead = died + deadEmbryos;
         float valHatched = (float)hatched;
         float total = valHatched + dead;
 
@@ -339,7 +339,7 @@ public class CadastrarChocasViewModel : BaseViewModel, IQueryAttributable
                 DataInicial = value.ToString("dd/MM/yyyy");
             // Runs on every assignment, even an unchanged one, so picking a start date resets the
             // three derived dates.
-            if (!_isLoading) RecalcularNascimentoDesligarOvosocopia();
+            if (!_isLoading) RecalcularNascimentoDesligarOvoscopia();
         }
     }
 
@@ -380,13 +380,13 @@ public class CadastrarChocasViewModel : BaseViewModel, IQueryAttributable
         {
             if (SetProperty(ref _diasIncubacao, value))
             {
-                if (!_isLoading) RecalcularNascimentoDesligarOvosocopia();
+                if (!_isLoading) RecalcularNascimentoDesligarOvoscopia();
             }
         }
     }
 
     // Recalculate Nascimento/DesligarGrade/Ovoscopia from DataInicial + DiasIncubacao
-    private void RecalcularNascimentoDesligarOvosocopia()
+    private void RecalcularNascimentoDesligarOvoscopia()
     {
         // Example: a start on the 1st with 21 days gives hatching on the 22nd, grid off on the
         // 19th and candling on the 8th. Candling is always day 7 whatever the day count. A
