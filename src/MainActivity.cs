@@ -95,10 +95,9 @@ public class MainActivity : MauiAppCompatActivity
         // Criar canal FCM com som
         if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
         {
-            var importance = NotificationImportance.High;
             // The "default" channel is recreated on each start. Android ignores sound changes to
             // an id that already exists.
-            var defaultChannel = new NotificationChannel("default", "Canal Padrão", importance)
+            var defaultChannel = new NotificationChannel("default", "Canal Padrão", NotificationImportance.High)
             {
                 Description = "Notificações gerais do app"
             };
@@ -131,11 +130,9 @@ public class MainActivity : MauiAppCompatActivity
         // Salva token quando atualizado (re-registra se já tiver device)
         CrossFirebasePushNotification.Current.OnTokenRefresh += _aoAtualizarToken = async (s, e) =>
         {
-            var token = e.Token;
-
             // Nothing is saved until a DeviceId preference exists, so a later refresh is the next
             // chance to store the token.
-            await SaveTokenToFirebaseAsync(token);
+            await SaveTokenToFirebaseAsync(e.Token);
         };
 
         // Tenta salvar token inicial (se já disponível no momento do app start)

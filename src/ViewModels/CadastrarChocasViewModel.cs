@@ -239,7 +239,7 @@ public class CadastrarChocasViewModel : BaseViewModel, IQueryAttributable
         // Losses are Morreram plus OvoscopiaEmbriaoMorto. Example: Nasceram 8, Morreram 1,
         // EmbriaoMorto 3 gives losses 4 and a total of 12, labelled "8 - 67%" and "4 - 33%".
         float dead = died + deadEmbryos;
-        float valHatched = (float)hatched;
+        float valHatched = hatched;
         float total = valHatched + dead;
 
         var entries = new List<ChartEntry>
@@ -507,8 +507,7 @@ public class CadastrarChocasViewModel : BaseViewModel, IQueryAttributable
         // counted. Example: 8 + 1 + 3 = 12, shown in yellow if TotalOvos is 10.
         var sum = (int.TryParse(Nasceram, out var n) ? n : 0) + (int.TryParse(Morreram, out var m) ? m : 0) + (int.TryParse(OvoscopiaEmbriaoMorto, out var o) ? o : 0);
         Ferteis = sum.ToString();
-        int total;
-        total = int.TryParse(TotalOvos, out var tot) ? tot : 0;
+        var total = int.TryParse(TotalOvos, out var tot) ? tot : 0;
         if (sum > total)
             FerteisBackground = Colors.Yellow;
         else
@@ -533,8 +532,7 @@ public class CadastrarChocasViewModel : BaseViewModel, IQueryAttributable
                      - (int.TryParse(OvoscopiaEmbriaoMorto, out var e) ? e : 0)
                      - (int.TryParse(Morreram, out var m) ? m : 0);
         Totalnasceram = "Previsto para nascer " + total;
-        int n;
-        n = int.TryParse(Nasceram, out n) ? n : 0;
+        var n = int.TryParse(Nasceram, out var nasc) ? nasc : 0;
         if (n != total)
             NasceramBackground = Colors.Yellow;
         else

@@ -526,18 +526,15 @@ public class LogsViewModel : BaseViewModel
 
     private SKColor ObterCorTimeline(float temperatura, float setpoint)
     {
-        float t = temperatura;
-        float sp = setpoint;
-
-        if (t < sp - 1.1f) return SKColor.Parse("#0000FF"); // 1.2+ azul
-        if (t < sp - 0.8f) return SKColor.Parse("#0000AA"); // 0.9-1.1 dark blue
-        if (t < sp - 0.5f) return SKColor.Parse("#00FFFF"); // 0.6-0.8 claro celeste 
+        if (temperatura < setpoint - 1.1f) return SKColor.Parse("#0000FF"); // 1.2+ azul
+        if (temperatura < setpoint - 0.8f) return SKColor.Parse("#0000AA"); // 0.9-1.1 dark blue
+        if (temperatura < setpoint - 0.5f) return SKColor.Parse("#00FFFF"); // 0.6-0.8 claro celeste 
         // The normal band here is ±0.2, narrower than the pie's ±0.5. A point coloured off-target
         // can still count as Normal in the pie chart.
-        if (t < sp - 0.2f) return SKColor.Parse("#00FF00"); // 0.3-0.5 claro verde
-        if (t <= sp + 0.2f) return SKColor.Parse("#00AA00"); // normal verde
-        if (t <= sp + 0.5f) return SKColor.Parse("#AAAA00"); // 0.3-0.5 claro mostarda
-        if (t <= sp + 0.8f) return SKColor.Parse("#FFAA00"); // 0.6-0.8 claro laranja
+        if (temperatura < setpoint - 0.2f) return SKColor.Parse("#00FF00"); // 0.3-0.5 claro verde
+        if (temperatura <= setpoint + 0.2f) return SKColor.Parse("#00AA00"); // normal verde
+        if (temperatura <= setpoint + 0.5f) return SKColor.Parse("#AAAA00"); // 0.3-0.5 claro mostarda
+        if (temperatura <= setpoint + 0.8f) return SKColor.Parse("#FFAA00"); // 0.6-0.8 claro laranja
         return SKColor.Parse("#FF0000"); // >=0.9 vermelho
     }
 }
