@@ -6,8 +6,8 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Privelor.Models;              // ? sua classe Chocas
-using Microsoft.Maui.Storage;       // ? Preferences
+using Privelor.Models;              // <-- sua classe Choca
+using Microsoft.Maui.Storage;       // <-- Preferences
 
 namespace Privelor.Services
 {

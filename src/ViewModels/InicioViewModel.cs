@@ -430,7 +430,7 @@ namespace Privelor.ViewModels
             LimparDadosVisuais();
             TipoConexao = "desconectado";
 
-            // (8) Exibe status apropriado conforme modo
+            // Exibe status apropriado conforme modo
             if (_state.ModoDemonstracao)
             {
                 ConnectionStatus = "Modo Demonstração";
@@ -462,7 +462,7 @@ namespace Privelor.ViewModels
         {
             try
             {
-                // (9) Checa DeviceId efetivo: modo demo usa AppState
+                // Checa DeviceId efetivo: modo demo usa AppState
                 var deviceIdAlvo = _state.ModoDemonstracao
                     ? _state.DeviceIdEmUso
                     : Preferences.Default.Get("DeviceId", "");
@@ -800,7 +800,7 @@ namespace Privelor.ViewModels
         {
             get
             {
-                // (7) Em Demonstração: SEMPRE vermelho
+                // Em Demonstração: SEMPRE vermelho
                 if (_state.ModoDemonstracao)
                     return Colors.Red;
 
@@ -860,7 +860,7 @@ namespace Privelor.ViewModels
         {
             get
             {
-                // (7) Em Demonstração: SEMPRE azul
+                // Em Demonstração: SEMPRE azul
                 if (_state.ModoDemonstracao)
                     return Colors.RoyalBlue;
 
